@@ -1,5 +1,6 @@
 using System.Collections;
 using ExitGames.Client.Photon;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 using Photon.Pun;
 using UnityEngine;
 using ManorClubbingRevived;
