@@ -99,7 +99,7 @@ public static class Host
         }
     }
 
-    private static GameObject Child(GameObject parent, string name)
+    public static GameObject Child(GameObject parent, string name)
     {
         var child = new GameObject(name);
         child.transform.SetParent(parent.transform);

@@ -61,13 +61,6 @@ public class ModTests
         Host.StartGame(Host.Manor());
     }
 
-    private static GameObject Child(GameObject parent, string name)
-    {
-        var child = new GameObject(name);
-        child.transform.SetParent(parent.transform);
-        return child;
-    }
-
     private static AudioClip? Clip(GameObject room) => Host.Music(room).isPlaying ? Host.Music(room).clip : null;
 
     [Fact]
@@ -166,22 +159,22 @@ public class ModTests
     {
         Host.Load(_game);
         var room = new GameObject("room");
-        Child(room, "Audio Source").AddComponent<AudioSource>();
-        var oldTruck = Child(room, "Truck Run");
+        Host.Child(room, "Audio Source").AddComponent<AudioSource>();
+        var oldTruck = Host.Child(room, "Truck Run");
         oldTruck.transform.localPosition = new Vector3(1, 2, 3);
-        Child(oldTruck, "Screen");
-        Child(oldTruck, "Gone");
+        Host.Child(oldTruck, "Screen");
+        Host.Child(oldTruck, "Gone");
         oldTruck.AddComponent<Marker>();
         var wiring = room.AddComponent<Wiring>();
         wiring.secondMarker = oldTruck.AddComponent<Marker>();
-        Child(room, "Extraction Point");
-        var lights = Child(room, "Lights");
+        Host.Child(room, "Extraction Point");
+        var lights = Host.Child(room, "Lights");
         var donor = new GameObject("donor");
-        var donorTruck = Child(donor, "Truck Run");
-        var donorScreen = Child(donorTruck, "Screen");
+        var donorTruck = Host.Child(donor, "Truck Run");
+        var donorScreen = Host.Child(donorTruck, "Screen");
         donorTruck.AddComponent<Marker>();
         donorTruck.AddComponent<Marker>();
-        var donorExit = Child(donor, "Extraction Point");
+        var donorExit = Host.Child(donor, "Extraction Point");
         wiring.intoOld = oldTruck.transform.Find("Screen")!.gameObject;
         wiring.intoDonor = donorExit.transform;
         wiring.entries = [oldTruck.transform.Find("Gone")!, lights.transform];
@@ -271,7 +264,7 @@ public class ModTests
         Game("MixClubMusic = true");
         var template = RunManager.instance.levels[1].StartRooms[0].Prefab;
         var own = new AudioMixerGroup { name = "Own" };
-        Child(template, "Speaker").AddComponent<AudioSource>().outputAudioMixerGroup = own;
+        Host.Child(template, "Speaker").AddComponent<AudioSource>().outputAudioMixerGroup = own;
         var room = UnityEngine.Object.Instantiate(template);
         Assert.Equal("Music", Host.Music(room).outputAudioMixerGroup?.name);
         Assert.Same(own, room.transform.Find("Speaker")!.GetComponent<AudioSource>()!.outputAudioMixerGroup);
