@@ -15,11 +15,11 @@ internal class ReferenceFixer
 {
     private readonly Transform _room;
     private readonly Transform? _donor;
-    private readonly List<(Transform old, Transform donor)> _swaps;
+    private readonly List<(Transform old, Transform copy)> _swaps;
     private int _fixed;
     private int _lost;
 
-    public ReferenceFixer(Transform room, Transform? donor, List<(Transform old, Transform donor)> swaps)
+    public ReferenceFixer(Transform room, Transform? donor, List<(Transform old, Transform copy)> swaps)
     {
         _room = room;
         _donor = donor;
@@ -104,11 +104,11 @@ internal class ReferenceFixer
         var t = TransformOf(obj);
         if (t == null) return false;
 
-        foreach (var (old, donorPart) in _swaps)
+        foreach (var (old, copy) in _swaps)
         {
-            // An old part maps to its copy at the same path under the donor part.
+            // A reference into an old part maps to the same path under that part's copy.
             if (!IsUnder(t, old)) continue;
-            mapped = Resolve(obj, t, FindByPath(donorPart, PathFrom(old, t)));
+            mapped = Resolve(obj, t, FindByPath(copy, PathFrom(old, t)));
             Count(mapped, obj, owner, field, old);
             return true;
         }

@@ -36,7 +36,7 @@ internal static class StartRoomBuilder
             return room;
         }
 
-        var swaps = new List<(Transform old, Transform donor)>();
+        var swaps = new List<(Transform old, Transform copy)>();
         foreach (var path in children)
         {
             var old = room.transform.Find(path);
