@@ -1,9 +1,7 @@
 using System.Collections;
-using ExitGames.Client.Photon;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 using Photon.Pun;
 using UnityEngine;
-using ManorClubbingRevived;
 
 namespace ManorClubbingRevived;
 

@@ -3,8 +3,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
 
 namespace ManorClubbingRevived;

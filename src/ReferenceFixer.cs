@@ -57,7 +57,7 @@ internal class ReferenceFixer
 
         if (type.IsArray && typeof(UnityEngine.Object).IsAssignableFrom(type.GetElementType()!))
         {
-            var arr = (System.Array)value;
+            var arr = (Array)value;
             var changed = false;
             var entries = new List<object?>();
             foreach (var e in arr)
@@ -212,7 +212,7 @@ internal class ReferenceFixer
         return cur;
     }
 
-    private static System.Collections.Generic.IEnumerable<FieldInfo> SerializedFields(Type? type)
+    private static IEnumerable<FieldInfo> SerializedFields(Type? type)
     {
         // Walks up the base types and stops at MonoBehaviour, so Unity's own fields are never
         // touched.

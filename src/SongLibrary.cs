@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -43,7 +42,7 @@ internal static class SongLibrary
                 {
                     continue;
                 }
-                var name = System.IO.Path.GetFileNameWithoutExtension(file);
+                var name = Path.GetFileNameWithoutExtension(file);
                 // The first file found wins. Directory order is not guaranteed, so which duplicate
                 // is kept can vary between machines.
                 if (Paths.ContainsKey(name))
@@ -97,7 +96,7 @@ internal static class SongLibrary
     /// <summary>
     /// The comparison ignores case. Any other extension is skipped by Scan.
     /// </summary>
-    private static AudioType TypeOf(string file) => System.IO.Path.GetExtension(file).ToLowerInvariant() switch
+    private static AudioType TypeOf(string file) => Path.GetExtension(file).ToLowerInvariant() switch
     {
         ".ogg" => AudioType.OGGVORBIS,
         ".mp3" => AudioType.MPEG,
