@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace ManorClubbingRevived;
 
-// Lives on every copy of the club room's music source.
+// Lives on the root of every copy of a club start room.
 //
 // The host picks the song and shares it through the room properties, so every player
 // hears the same one; with no pick the original clip plays, exactly like vanilla.
